@@ -1,0 +1,4 @@
+namespace ZenbeTra.ActivationCore;
+
+public sealed record AdminActivationListResponse(
+    IReadOnlyList<AdminActivationItem> Items);

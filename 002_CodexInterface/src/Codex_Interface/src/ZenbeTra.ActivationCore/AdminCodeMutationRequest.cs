@@ -1,0 +1,4 @@
+namespace ZenbeTra.ActivationCore;
+
+public sealed record AdminCodeMutationRequest(
+    string ActivationCode);

@@ -1,0 +1,5 @@
+namespace ZenbeTra.ActivationCore;
+
+public sealed record AdminOperationResponse(
+    bool Success,
+    string? Reason);

@@ -1,0 +1,6 @@
+namespace ZenbeTra.ActivationCore;
+
+public sealed record AdminHealthResponse(
+    bool Success,
+    string Service,
+    DateTimeOffset ServerTimeUtc);

@@ -1,0 +1,3 @@
+namespace ZenbeTra.ActivationCore;
+
+public sealed record CreatePurchaseOrderRequest(string DeviceFingerprint, string ClientVersion);

@@ -1,0 +1,3 @@
+namespace ZenbeTra.Services;
+
+public sealed record ActivationApiResult(ActivationApiState State);

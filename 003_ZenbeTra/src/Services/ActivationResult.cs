@@ -1,0 +1,6 @@
+namespace ZenbeTra.Services;
+
+public sealed record ActivationResult(ActivationState State, string Message)
+{
+    public bool IsAuthorized => State == ActivationState.Authorized;
+}

@@ -1,0 +1,3 @@
+using ZenbeTra.Models;
+namespace ZenbeTra.Services;
+public interface IDeepSeekConfigurationService { ClipboardKeyResult ReadKeyFromClipboard(); Task<DeepSeekConfigurationResult> ConfigureAsync(string key, IProgress<DeepSeekProgress> progress, CancellationToken cancellationToken = default); Task<DeepSeekConfigurationResult> RestoreOriginalConfigurationAsync(CancellationToken cancellationToken = default); void CancelCurrentOperation(); bool HasSavedKey { get; } bool IsOperationRunning { get; } string ConnectionStatus { get; } string CodexTestStatus { get; } public Task<bool> IsExistingConfigurationReadyAsync(CancellationToken cancellationToken = default) => Task.FromResult(false); }
