@@ -270,6 +270,29 @@ public sealed class CodexConfigManager
             new AuthenticationDryRun(existingAuth, removedLegacyAuth, preservedAuth));
     }
 
+    public async Task<CodexConfigOperationResult> SwitchToDeepSeekAsync(string modelCatalogJson, string tokenCommand, IReadOnlyList<string> tokenArguments, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            CodexConfigOperationResult safety = await CheckSwitchSafetyAsync(cancellationToken);
+            if (!safety.Success) return safety;
+            CodexModeStatus mode = await DetectModeAsync(cancellationToken);
+            if (mode.Mode is CodexMode.Custom or CodexMode.Invalid)
+                return CodexConfigOperationResult.Fail("检测到自定义或无法识别的 Codex 配置，未修改配置。", "为保护用户设置，不能直接覆盖。" + mode.Detail);
+
+            TomlDocument current = await ReadDocumentAsync(cancellationToken);
+            await EnsureOriginalBackupAsync(cancellationToken);
+            await EnsureManagedStateAsync(current, cancellationToken);
+            await CreateOperationBackupAsync("before-deepseek", cancellationToken);
+            await CommitAsync(BuildDeepSeekDocument(current, _modelsPath, tokenCommand, tokenArguments).Render(), modelCatalogJson, null, cancellationToken);
+            return CodexConfigOperationResult.Ok("已切换到 DeepSeek。", "只修改了麻球AI涉及的模型和 Provider 字段；其他配置保持不动。重新启动Codex后生效。");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
+        {
+            return CodexConfigOperationResult.Fail("切换到 DeepSeek 没有完成。", "原配置已保留。原因：" + ex.Message);
+        }
+    }
+
     public async Task<CodexConfigOperationResult> SwitchToOpenAiAsync(CancellationToken cancellationToken = default)
     {
         try

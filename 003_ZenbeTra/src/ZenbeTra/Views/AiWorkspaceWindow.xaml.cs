@@ -147,9 +147,9 @@ public partial class AiWorkspaceWindow : Window
         try
         {
             var template = ClickFileTasks.TableTemplate(kind);
-            var output = ClickFileTasks.PlanTablePath(_session.Workspace, template.Name);
+            var output = ClickFileTasks.PlanTablePath(_session.Workspace, template.FileName);
             if (!await ConfirmActionAsync($"准备新建“{Path.GetFileName(output)}”\n\n保存位置：\n{_session.Workspace}\n\n这是一份空白表格，已有文件保持原样。", "创建表格")) { Status.Text="已取消，没有创建表格。"; return; }
-            ClickFileTasks.CreateTable(output, template.Columns);
+            ClickFileTasks.CreateTable(output, template.Content);
             Conversation.Children.Clear();
             AddMessage("表格已做好", $"已创建“{Path.GetFileName(output)}”。");
             AddOpenFolderButton(_session.Workspace);

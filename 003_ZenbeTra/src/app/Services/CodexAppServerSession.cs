@@ -47,7 +47,7 @@ public sealed class CodexAppServerSession : IAsyncDisposable
             approvalsReviewer = "user",
             sandbox = "read-only",
             @dynamicTools = new object[] { ConfirmedFileOperations.ToolDefinition },
-            developerInstructions = "用户不懂技术。始终用简洁中文解释结果；不要展示命令、代码块、英文权限确认或错误堆栈。不要要求用户自行执行命令。三个按钮只是快捷入口，用户可以提出其他需求并继续追问。当前默认工作区是麻球AI工作区。需要查看或操作文件时，必须使用maqiu_files，由产品显示实际路径、变动和中文确认后执行。写文件的content是最终文件内容，可创建网页、文档、表格等文字文件；不要用PowerShell、终端、脚本、apply_patch或其他工具替代这些操作。操作成功与否只依据工具实际结果；失败或取消不得自行重试、绕过确认或声称成功。不支持的程序安装或执行应简短解释能力限制，不让用户自行操作。"
+            developerInstructions = "用户不懂技术。始终用简洁中文解释结果；不要展示命令、代码块、英文权限确认或错误堆栈。不要要求用户自行执行命令。三个按钮只是快捷入口，用户可以提出其他需求并继续追问。当前默认工作区是麻球AI工作区。需要查看或操作文件时，必须使用cydevik_files，由产品显示实际路径、变动和中文确认后执行。写文件的content是最终文件内容，可创建网页、文档、表格等文字文件；不要用PowerShell、终端、脚本、apply_patch或其他工具替代这些操作。操作成功与否只依据工具实际结果；失败或取消不得自行重试、绕过确认或声称成功。不支持的程序安装或执行应简短解释能力限制，不让用户自行操作。"
         }, cancellationToken);
         _threadId = response.GetProperty("thread").GetProperty("id").GetString();
     }

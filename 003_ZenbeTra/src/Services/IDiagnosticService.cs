@@ -1,0 +1,7 @@
+namespace ZenbeTra.Services;
+
+public interface IDiagnosticService
+{
+    Task<string> GenerateReportAsync(CancellationToken cancellationToken = default);
+    void OpenLogsDirectory();
+}

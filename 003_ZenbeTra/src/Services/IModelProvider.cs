@@ -1,0 +1,9 @@
+namespace ZenbeTra.Services;
+
+public interface IModelProvider
+{
+    string DisplayName { get; }
+    string OfficialWebsite { get; }
+    string BalanceWebsite { get; }
+    string ApiKeyWebsite { get; }
+}

@@ -1,0 +1,6 @@
+namespace ZenbeTra.Services;
+
+public interface ICodexActivityDetector
+{
+    CodexActivityStatus Inspect();
+}

@@ -1,0 +1,6 @@
+namespace ZenbeTra.Services;
+
+public interface IUpdateService
+{
+    Task<bool> IsUpdateAvailableAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,27 @@
+using ZenbeTra.Services;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZenbeTra.Tests;
+
+internal sealed class TempDirectory : IDisposable
+{
+    public TempDirectory() => Directory.CreateDirectory(Path);
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zenbetra-tests-" + Guid.NewGuid().ToString("N"));
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
+
+internal sealed class MemoryLogger : IAppLogger
+{
+    public List<string> Errors { get; } = [];
+    public void Info(string message) { }
+    public void Error(string message, Exception? exception = null) => Errors.Add(message);
+    public string GetCurrentLogPath() => "";
+    public IReadOnlyList<string> GetRecentErrors() => Errors;
+}
+
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}
