@@ -138,29 +138,21 @@ public class DeepSeekConfigurationTests
     public async Task TextThatIsNoKeyFailsAtCheckingKeyAndWritesNothing()
     {
         using var home = new TempDirectory();
-        var previous = Environment.GetEnvironmentVariable("CODEX_HOME");
-        Environment.SetEnvironmentVariable("CODEX_HOME", home.Path);
-        try
-        {
-            var logger = new MemoryLogger();
-            var runner = new ProcessRunner(logger);
-            var storage = new MemorySecureStorage();
-            var service = new DeepSeekConfigurationService(storage, new SystemCheckService(runner, logger), runner, logger, new NoCodexActivityDetector());
-            var reports = new List<DeepSeekProgress>();
+        using var codexHome = new EnvironmentScope("CODEX_HOME", home.Path);
+        var logger = new MemoryLogger();
+        var runner = new ProcessRunner(logger);
+        var storage = new MemorySecureStorage();
+        var service = new DeepSeekConfigurationService(storage, new SystemCheckService(runner, logger), runner, logger, new NoCodexActivityDetector());
+        var reports = new List<DeepSeekProgress>();
 
-            var result = await service.ConfigureAsync("请复制这段文字", new SyncProgress<DeepSeekProgress>(reports.Add));
+        var result = await service.ConfigureAsync("请复制这段文字", new SyncProgress<DeepSeekProgress>(reports.Add));
 
-            Assert.False(result.Success);
-            Assert.Equal(DeepSeekFailureKind.MissingKey, result.FailureKind);
-            Assert.Equal(DeepSeekStep.CheckingKey, result.FailedStep);
-            Assert.Equal(new DeepSeekProgress(DeepSeekStep.CheckingKey, StepState.Failed, "AI密钥格式不正确。"), reports[^1]);
-            Assert.Empty(storage.Values);
-            Assert.Empty(Directory.EnumerateFileSystemEntries(home.Path));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CODEX_HOME", previous);
-        }
+        Assert.False(result.Success);
+        Assert.Equal(DeepSeekFailureKind.MissingKey, result.FailureKind);
+        Assert.Equal(DeepSeekStep.CheckingKey, result.FailedStep);
+        Assert.Equal(new DeepSeekProgress(DeepSeekStep.CheckingKey, StepState.Failed, "AI密钥格式不正确。"), reports[^1]);
+        Assert.Empty(storage.Values);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(home.Path));
     }
 
     private const string Models = "{\n  \"models\": [ { \"slug\": \"deepseek-flash\" }, { \"slug\": \"deepseek-v4-pro\" } ]\n}";

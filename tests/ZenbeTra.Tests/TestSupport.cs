@@ -25,3 +25,18 @@ internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
 {
     public void Report(T value) => report(value);
 }
+
+internal sealed class EnvironmentScope : IDisposable
+{
+    private readonly string _name;
+    private readonly string? _previous;
+
+    public EnvironmentScope(string name, string value)
+    {
+        _name = name;
+        _previous = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable(_name, _previous);
+}
