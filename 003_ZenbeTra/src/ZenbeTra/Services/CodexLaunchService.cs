@@ -28,7 +28,7 @@ public sealed class CodexLaunchService
         var workspace = CydevikWorkspace.EnsureDefault();
         var path = codex.ExecutablePath;
         var start = path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase)
-            ? new ProcessStartInfo("cmd.exe", new[] { "/d", "/s", "/c", "\"" + path.Replace("\"", "\\\"") + "\" app-server" })
+            ? new ProcessStartInfo("cmd.exe", new[] { "/d", "/s", "/c", DeepSeekConfigurationService.QuoteForCmd(path) + " app-server" })
             : new ProcessStartInfo(path, new[] { "app-server" });
         start.UseShellExecute = false;
         start.CreateNoWindow = true;

@@ -589,7 +589,7 @@ public sealed class DeepSeekConfigurationService : IDeepSeekConfigurationService
     private static string FormatDuration(TimeSpan duration) => duration.TotalSeconds.ToString("0.0") + "s";
     private static string AppendDiagnostic(string first, string second) => string.IsNullOrWhiteSpace(first) ? second : first + "; " + second;
 
-    private static string QuoteForCmd(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
+    internal static string QuoteForCmd(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
 
     private static void TryDeleteTestDirectory(string directory)
     {
