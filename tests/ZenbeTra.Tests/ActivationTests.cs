@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Input;
 using ZenbeTra.ActivationCore;
 using ZenbeTra.Services;
 using ZenbeTra.ViewModels;
@@ -175,20 +174,14 @@ public class ActivationTests(ActivationServerFixture server) : IClassFixture<Act
         Assert.Contains("尚未激活", page.StatusMessage);
 
         page.ActivationCode = WellFormedCode;
-        await RunAsync(page.ActivateCommand);
+        await Commands.RunAsync(page.ActivateCommand);
         Assert.Equal("激活码无效，请检查后重试。", page.StatusMessage);
 
         Assert.False(page.CheckPaymentCommand.CanExecute(null));
-        await RunAsync(page.BuyCommand);
+        await Commands.RunAsync(page.BuyCommand);
         Assert.Contains("订单号：STUB", page.StatusMessage);
-        await RunAsync(page.CheckPaymentCommand);
+        await Commands.RunAsync(page.CheckPaymentCommand);
         Assert.Equal("订单尚未付款。", page.StatusMessage);
         Assert.False(authorized);
-    }
-
-    private static async Task RunAsync(ICommand command)
-    {
-        command.Execute(null);
-        for (var waited = 0; !command.CanExecute(null) && waited < 600; waited++) await Task.Delay(50);
     }
 }

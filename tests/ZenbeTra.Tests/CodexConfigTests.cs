@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ZenbeTra.Models;
 using ZenbeTra.Services;
+using ZenbeTra.ViewModels;
 
 namespace ZenbeTra.Tests;
 
@@ -92,6 +93,34 @@ public class CodexConfigTests : IDisposable
         Assert.True(result.Success, result.Detail);
         Assert.Equal(_original, File.ReadAllBytes(_manager.ConfigPath));
         Assert.False(File.Exists(_manager.ModelsPath));
+    }
+
+    [Fact]
+    public async Task SwitchBackAfterReconfiguringWithoutManagedRecordRestoresOpenAi()
+    {
+        await SwitchToDeepSeekAsync();
+        File.Delete(Path.Combine(_home.Path, "cydevik-backup", "managed", "managed-state.json"));
+        Assert.True((await SwitchToDeepSeekAsync()).Success);
+
+        var result = await _manager.SwitchToOpenAiAsync();
+
+        Assert.True(result.Success, result.Detail);
+        Assert.Equal(CodexMode.OpenAi, (await _manager.DetectModeAsync()).Mode);
+        Assert.Contains("model = \"gpt-5-codex\"", Config);
+    }
+
+    [Fact]
+    public async Task ModePageShowsTheSwitchResultAndRefusals()
+    {
+        var page = new ModePageViewModel(_manager, () => { });
+        await page.LoadAsync();
+        await Commands.RunAsync(page.UseOpenAiCommand);
+        Assert.Equal("没有找到麻球AI的 DeepSeek 管理记录，未修改配置。", page.StatusMessage);
+
+        await SwitchToDeepSeekAsync();
+        await Commands.RunAsync(page.UseOpenAiCommand);
+        Assert.Equal("已切换到 OpenAI Codex。重新启动Codex后生效。", page.StatusMessage);
+        Assert.Equal((await _manager.DetectModeAsync()).DisplayName, page.CurrentMode);
     }
 
     [Theory]

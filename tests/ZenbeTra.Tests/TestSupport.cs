@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using ZenbeTra.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,4 +40,13 @@ internal sealed class EnvironmentScope : IDisposable
     }
 
     public void Dispose() => Environment.SetEnvironmentVariable(_name, _previous);
+}
+
+internal static class Commands
+{
+    public static async Task RunAsync(ICommand command)
+    {
+        command.Execute(null);
+        for (var waited = 0; !command.CanExecute(null) && waited < 600; waited++) await Task.Delay(50);
+    }
 }

@@ -282,6 +282,9 @@ public sealed class CodexConfigManager
 
             TomlDocument current = await ReadDocumentAsync(cancellationToken);
             await EnsureOriginalBackupAsync(cancellationToken);
+            _ = await ReadManagedStateAsync(cancellationToken)
+                ?? await TryMigrateLegacyManagedStateAsync(cancellationToken)
+                ?? await TryMigrateCheckpointManagedStateAsync(cancellationToken);
             await EnsureManagedStateAsync(current, cancellationToken);
             await CreateOperationBackupAsync("before-deepseek", cancellationToken);
             await CommitAsync(BuildDeepSeekDocument(current, _modelsPath, tokenCommand, tokenArguments).Render(), modelCatalogJson, null, cancellationToken);

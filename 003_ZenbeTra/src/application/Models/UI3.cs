@@ -47,8 +47,8 @@ public sealed class ModePageViewModel : ObservableObject
         try
         {
             var result = await _manager.SwitchToOpenAiAsync();
-            StatusMessage = result.Success ? "已切换到 OpenAI Codex。重新启动Codex后生效。" : result.Message;
             await LoadAsync();
+            StatusMessage = result.Success ? "已切换到 OpenAI Codex。重新启动Codex后生效。" : result.Message;
         }
         finally { IsWorking = false; }
     }
@@ -60,8 +60,8 @@ public sealed class ModePageViewModel : ObservableObject
         try
         {
             var result = await _manager.RestoreInstallationStateAsync();
-            StatusMessage = result.Success ? "已恢复安装星河AI之前的 Codex 状态。重新启动Codex后生效。" : result.Message;
             await LoadAsync();
+            StatusMessage = result.Success ? "已恢复安装星河AI之前的 Codex 状态。重新启动Codex后生效。" : result.Message;
         }
         finally { IsWorking = false; }
     }
