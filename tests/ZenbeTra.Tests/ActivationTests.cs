@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ZenbeTra.ActivationCore;
@@ -33,33 +31,10 @@ public sealed class ActivationServerFixture : IDisposable
             store.Add(_certificate);
         }
 
-        BaseAddress = new Uri($"https://127.0.0.1:{FreePort()}/");
-        var entryPoint = Assembly.Load("ActivationServer").EntryPoint!;
-        string[] args = ["--urls", BaseAddress.ToString().TrimEnd('/'), "--Kestrel:Certificates:Default:Path=" + pfx,
-            "--Kestrel:Certificates:Default:Password=stub", "--Logging:LogLevel:Default=Warning"];
-        new Thread(() => entryPoint.Invoke(null, [args])) { IsBackground = true }.Start();
-        for (var attempt = 0; ; attempt++)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, BaseAddress.Port);
-                break;
-            }
-            catch (SocketException) when (attempt < 300) { Thread.Sleep(100); }
-        }
+        BaseAddress = StubServer.Start("ActivationServer", "https", "--Kestrel:Certificates:Default:Path=" + pfx, "--Kestrel:Certificates:Default:Password=stub");
     }
 
     public Uri BaseAddress { get; }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     public void Dispose()
     {
@@ -94,7 +69,7 @@ public class ActivationTests(ActivationServerFixture server) : IClassFixture<Act
     private SalesActivationService Service(Uri? address = null) =>
         new(_storage, _device, new HttpsActivationApiClient(address ?? server.BaseAddress), new MemoryLogger());
 
-    private static Uri ClosedPort() => new($"https://127.0.0.1:{ActivationServerFixture.FreePort()}/");
+    private static Uri ClosedPort() => new($"https://127.0.0.1:{StubServer.FreePort()}/");
 
     private void SaveGrant(string machineId) => _storage.Values["sales-activation"] =
         $$"""{"Version":1,"ActivationCodeHash":"{{ActivationCode.Hash(WellFormedCode)}}","DeviceFingerprintHash":"{{DeviceFingerprint.Hash(machineId)}}"}""";

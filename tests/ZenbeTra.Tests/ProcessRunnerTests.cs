@@ -60,6 +60,15 @@ public class ProcessRunnerTests
         Assert.False(result.Succeeded);
     }
 
+    [Fact]
+    public void CmdGetsTheQuotedCommandAsWritten()
+    {
+        var start = CodexLaunchService.CreateAppServerStart(@"C:\Users\小明\AppData\Roaming\npm\codex.cmd", "/tmp");
+        Assert.Equal("cmd.exe", start.FileName);
+        Assert.Equal(@"/d /s /c """"C:\Users\小明\AppData\Roaming\npm\codex.cmd"" app-server""", start.Arguments);
+        Assert.Empty(start.ArgumentList);
+    }
+
     private static void AssertGone(int processId)
     {
         for (var attempt = 0; attempt < 50; attempt++)

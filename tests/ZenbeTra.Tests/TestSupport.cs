@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Input;
 using ZenbeTra.Services;
 
@@ -48,5 +51,36 @@ internal static class Commands
     {
         command.Execute(null);
         for (var waited = 0; !command.CanExecute(null) && waited < 600; waited++) await Task.Delay(50);
+    }
+}
+
+/// <summary>Runs a stub server of stubs/ in this process on a free 127.0.0.1 port.</summary>
+internal static class StubServer
+{
+    public static Uri Start(string assemblyName, string scheme, params string[] settings)
+    {
+        var address = new Uri($"{scheme}://127.0.0.1:{FreePort()}/");
+        var entryPoint = Assembly.Load(assemblyName).EntryPoint!;
+        string[] args = ["--urls", address.ToString().TrimEnd('/'), "--Logging:LogLevel:Default=Warning", .. settings];
+        new Thread(() => entryPoint.Invoke(null, [args])) { IsBackground = true }.Start();
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, address.Port);
+                return address;
+            }
+            catch (SocketException) when (attempt < 300) { Thread.Sleep(100); }
+        }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }

@@ -191,46 +191,77 @@ public class ConfirmedFileOperationsTests : IDisposable
     }
 }
 
-public class CodexAppServerSessionTests
+/// <summary>Runs stubs/ModelServer as the model behind the real `codex app-server` (@openai/codex, installed by npm beside the tests).</summary>
+public sealed class ModelServerFixture
 {
-    [Fact]
-    public async Task TurnDeliversMessagesRunsConfirmedToolAndDeclinesCommands()
+    public Uri BaseAddress { get; } = StubServer.Start("ModelServer", "http");
+
+    public string CodexPath { get; } = FindCodex(AppContext.BaseDirectory);
+
+    private static string FindCodex(string folder) =>
+        File.Exists(Path.Combine(folder, "node_modules", ".bin", "codex")) ? Path.Combine(folder, "node_modules", ".bin", "codex")
+            : FindCodex(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar)) ?? throw new FileNotFoundException("npm ci --prefix tests/ZenbeTra.Tests"));
+}
+
+public class CodexAppServerSessionTests(ModelServerFixture model) : IClassFixture<ModelServerFixture>
+{
+    private async Task<(List<string> Messages, List<string> Confirmations)> RunTurnAsync(TempDirectory workspace, string request, bool accept)
     {
-        using var workspace = new TempDirectory();
-        using var logFolder = new TempDirectory();
-        var log = logFolder.File("received.jsonl");
-        var start = new ProcessStartInfo("python3", [Path.Combine(AppContext.BaseDirectory, "app_server_peer.py"), log])
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardInputEncoding = new UTF8Encoding(false),
-            StandardOutputEncoding = new UTF8Encoding(false)
-        };
+        using var home = new TempDirectory();
+        File.WriteAllText(home.File("config.toml"), $"""
+            model = "stub-model"
+            model_provider = "stub"
+            check_for_update_on_startup = false
+
+            [model_providers.stub]
+            name = "stub"
+            base_url = "{model.BaseAddress}v1"
+            wire_api = "responses"
+
+            [analytics]
+            enabled = false
+
+            [features]
+            plugins = false
+            """);
+        var start = CodexLaunchService.CreateAppServerStart(model.CodexPath, workspace.Path);
+        start.Environment["CODEX_HOME"] = home.Path;
         await using var session = new CodexAppServerSession(start, workspace.Path);
         var messages = new List<string>();
         var confirmations = new List<string>();
         var idle = new TaskCompletionSource();
         session.Message += message => { lock (messages) messages.Add(message); };
-        session.ConfirmFileChanges = summary => { confirmations.Add(summary); return Task.FromResult(true); };
+        session.ConfirmFileChanges = summary => { confirmations.Add(summary); return Task.FromResult(accept); };
 
         await session.InitializeAsync();
         session.BusyChanged += busy => { if (!busy) idle.TrySetResult(); };
-        await session.SendAsync("做一张表格");
-        await idle.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await session.SendAsync(request);
+        await idle.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        return (messages, confirmations);
+    }
 
-        Assert.Equal(["表格已经做好了", ChineseAiPresentation.AgentMessage("PowerShell"), "这一步暂时无法确认会影响哪些文件，已经停止。请换一种做法。"], messages);
+    [Fact]
+    public async Task ConfirmedWriteIsDoneAndItsResultReachesTheModel()
+    {
+        using var workspace = new TempDirectory();
+
+        var (messages, confirmations) = await RunTurnAsync(workspace, "写入 hello.txt：你好", accept: true);
+
         Assert.Contains("新建文件：hello.txt", Assert.Single(confirmations));
         Assert.Equal("你好", File.ReadAllText(workspace.File("hello.txt")));
-        var received = File.ReadAllLines(log).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-        var threadStart = received.Single(item => item.TryGetProperty("method", out var method) && method.GetString() == "thread/start").GetProperty("params");
-        Assert.Contains("必须使用cydevik_files", threadStart.GetProperty("developerInstructions").GetString());
-        Assert.Equal("cydevik_files", threadStart.GetProperty("dynamicTools")[0].GetProperty("function").GetProperty("name").GetString());
-        Assert.Equal("做一张表格", received.Single(item => item.TryGetProperty("method", out var method) && method.GetString() == "turn/start")
-            .GetProperty("params").GetProperty("input")[0].GetProperty("text").GetString());
-        Assert.True(received.Single(item => item.TryGetProperty("id", out var id) && id.GetRawText() == "100").GetProperty("result").GetProperty("success").GetBoolean());
-        Assert.Equal("decline", received.Single(item => item.TryGetProperty("id", out var id) && id.GetRawText() == "101").GetProperty("result").GetProperty("decision").GetString());
+        Assert.Equal(["工具结果：已保存文件：hello.txt"], messages);
+    }
+
+    [Fact]
+    public async Task DeclinedWriteLeavesTheWorkspaceAndTellsTheModel()
+    {
+        using var workspace = new TempDirectory();
+
+        var (messages, confirmations) = await RunTurnAsync(workspace, "写入 hello.txt：你好", accept: false);
+
+        Assert.Single(confirmations);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(workspace.Path));
+        Assert.Equal(["工具结果：用户取消了这次操作，没有执行。不要自行换一种方式执行同样的操作。"], messages);
     }
 
     [Fact]

@@ -26,21 +26,7 @@ public sealed class CodexLaunchService
 
         await new CodexConfigManager().EnsureManagedStartupAsync();
         var workspace = CydevikWorkspace.EnsureDefault();
-        var path = codex.ExecutablePath;
-        var start = path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase)
-            ? new ProcessStartInfo("cmd.exe", new[] { "/d", "/s", "/c", DeepSeekConfigurationService.QuoteForCmd(path) + " app-server" })
-            : new ProcessStartInfo(path, new[] { "app-server" });
-        start.UseShellExecute = false;
-        start.CreateNoWindow = true;
-        start.RedirectStandardInput = true;
-        start.RedirectStandardOutput = true;
-        start.RedirectStandardError = true;
-        start.StandardInputEncoding = new UTF8Encoding(false);
-        start.StandardOutputEncoding = new UTF8Encoding(false);
-        start.StandardErrorEncoding = new UTF8Encoding(false);
-        start.WorkingDirectory = workspace;
-
-        var session = new CodexAppServerSession(start, workspace);
+        var session = new CodexAppServerSession(CreateAppServerStart(codex.ExecutablePath, workspace), workspace);
         try
         {
             await session.InitializeAsync();
@@ -54,5 +40,22 @@ public sealed class CodexLaunchService
 
         _logger.Info($"AI工作窗口已连接：ProcessId={session.ProcessId}");
         new AiWorkspaceWindow(session) { Owner = Application.Current.MainWindow }.Show();
+    }
+
+    internal static ProcessStartInfo CreateAppServerStart(string path, string workspace)
+    {
+        var start = path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase)
+            ? ProcessRunner.CreateStartInfo("cmd.exe", new[] { "/d", "/s", "/c", DeepSeekConfigurationService.QuoteForCmd(path) + " app-server" })
+            : ProcessRunner.CreateStartInfo(path, new[] { "app-server" });
+        start.UseShellExecute = false;
+        start.CreateNoWindow = true;
+        start.RedirectStandardInput = true;
+        start.RedirectStandardOutput = true;
+        start.RedirectStandardError = true;
+        start.StandardInputEncoding = new UTF8Encoding(false);
+        start.StandardOutputEncoding = new UTF8Encoding(false);
+        start.StandardErrorEncoding = new UTF8Encoding(false);
+        start.WorkingDirectory = workspace;
+        return start;
     }
 }

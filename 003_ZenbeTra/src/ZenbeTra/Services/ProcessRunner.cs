@@ -40,7 +40,16 @@ public sealed class ProcessRunner
         => RunAsync(new ProcessStartInfo(fileName, arguments), timeout, environment, cancellationToken, workingDirectory);
 
     public Task<ProcessResult> RunAsync(string fileName, IEnumerable<string> arguments, TimeSpan timeout, IReadOnlyDictionary<string, string>? environment = null, CancellationToken cancellationToken = default, string? workingDirectory = null)
-        => RunAsync(new ProcessStartInfo(fileName, arguments), timeout, environment, cancellationToken, workingDirectory);
+        => RunAsync(CreateStartInfo(fileName, arguments), timeout, environment, cancellationToken, workingDirectory);
+
+    /// <summary>cmd.exe 收到的 /c 之后的命令已按 cmd 规则加好引号，原样交给它（/d /s /c "命令"）；其他程序逐项传参。</summary>
+    internal static ProcessStartInfo CreateStartInfo(string fileName, IEnumerable<string> arguments)
+    {
+        var list = arguments.ToList();
+        return string.Equals(Path.GetFileName(fileName), "cmd.exe", StringComparison.OrdinalIgnoreCase) && list.Count > 0
+            ? new ProcessStartInfo(fileName, string.Join(" ", list.SkipLast(1)) + " \"" + list[^1] + "\"")
+            : new ProcessStartInfo(fileName, list);
+    }
 
     private async Task<ProcessResult> RunAsync(ProcessStartInfo start, TimeSpan timeout, IReadOnlyDictionary<string, string>? environment, CancellationToken cancellationToken, string? workingDirectory)
     {
