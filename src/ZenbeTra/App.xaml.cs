@@ -58,7 +58,7 @@ public partial class App : System.Windows.Application
         var processRunner = new ProcessRunner(logger);
         var systemCheck = new SystemCheckService(processRunner, logger);
         var configurator = new DeepSeekConfigurationService(secureStorage, systemCheck, processRunner, logger, null);
-        var progress = new Progress<ZenbeTra.Models.DeepSeekProgress>(item => WriteSmokeLineAsync(output, $"STEP={item.Step}; STATE={item.State}"));
+        var progress = new Progress<ZenbeTra.Models.DeepSeekProgress>(item => { try { output?.WriteLine($"STEP={item.Step}; STATE={item.State}"); } catch { } });
         var result = await configurator.ConfigureAsync(key, progress);
         await WriteSmokeLineAsync(output, $"SUCCESS={result.Success}");
         await WriteSmokeLineAsync(output, $"KIND={result.FailureKind}");

@@ -84,6 +84,15 @@ public class CodexConfigTests : IDisposable
     }
 
     [Fact]
+    public async Task DeepSeekInputsAreReadFromAMultiLineArgsListWithComments()
+    {
+        await SwitchToDeepSeekAsync();
+        File.WriteAllText(_manager.ConfigPath, Config.Replace("args = [\"--print-deepseek-token\"]", "args = [\r\n  \"--print-deepseek-token\", # 令牌\r\n  \"--quiet\",\r\n]"));
+
+        Assert.Equal(["--print-deepseek-token", "--quiet"], (await _manager.GetCurrentDeepSeekInputsAsync())!.TokenArguments);
+    }
+
+    [Fact]
     public async Task RestoreInstallationStateBringsBackTheOriginalBytes()
     {
         await SwitchToDeepSeekAsync();
@@ -182,6 +191,43 @@ public class DeepSeekConfigurationTests
         Assert.Equal(new DeepSeekProgress(DeepSeekStep.CheckingKey, StepState.Failed, "AI密钥格式不正确。"), reports[^1]);
         Assert.Empty(storage.Values);
         Assert.Empty(Directory.EnumerateFileSystemEntries(home.Path));
+    }
+
+    [Fact]
+    public async Task ConfigurationPageMarksTheStepThatWasRunningWhenTheServiceThrows()
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new InlineContext());
+        var page = new ConfigurationPageViewModel(new ThrowingDeepSeek(), "sk-test", () => { }, () => { }, _ => { });
+        var run = page.StartAsync();
+        SynchronizationContext.SetSynchronizationContext(previous);
+        await run;
+
+        Assert.True(page.IsFailed);
+        Assert.Equal([StepState.Done, StepState.Failed, StepState.Pending, StepState.Pending], page.Steps.Select(step => step.State));
+    }
+
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => callback(state);
+    }
+
+    private sealed class ThrowingDeepSeek : IDeepSeekConfigurationService
+    {
+        public bool HasSavedKey => false;
+        public bool IsOperationRunning => false;
+        public string ConnectionStatus => "";
+        public string CodexTestStatus => "";
+        public ClipboardKeyResult ReadKeyFromClipboard() => throw new NotSupportedException();
+        public Task<DeepSeekConfigurationResult> RestoreOriginalConfigurationAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public void CancelCurrentOperation() { }
+
+        public Task<DeepSeekConfigurationResult> ConfigureAsync(string key, IProgress<DeepSeekProgress> progress, CancellationToken cancellationToken = default)
+        {
+            progress.Report(new DeepSeekProgress(DeepSeekStep.CheckingKey, StepState.Done, "AI密钥格式正确。"));
+            progress.Report(new DeepSeekProgress(DeepSeekStep.Connecting, StepState.Running, "正在连接DeepSeek…"));
+            throw new HttpRequestException("连接中断");
+        }
     }
 
     private const string Models = "{\n  \"models\": [ { \"slug\": \"deepseek-flash\" }, { \"slug\": \"deepseek-v4-pro\" } ]\n}";

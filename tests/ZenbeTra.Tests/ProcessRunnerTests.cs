@@ -42,6 +42,15 @@ public class ProcessRunnerTests
     }
 
     [Fact]
+    public async Task TimeoutHoldsWhenAChildKeepsTheOutputOpenAfterExit()
+    {
+        var result = await _runner.RunAsync("/bin/sh", new[] { "-c", "echo started; sleep 20 &" }, TimeSpan.FromSeconds(1))
+            .WaitAsync(TimeSpan.FromSeconds(15));
+        Assert.True(result.TimedOut);
+        Assert.True(result.Duration < TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task CancellationKillsTheProcessAndSaysSo()
     {
         using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));

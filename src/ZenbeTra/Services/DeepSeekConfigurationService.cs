@@ -139,7 +139,7 @@ public sealed class DeepSeekConfigurationService : IDeepSeekConfigurationService
         catch (Exception exception)
         {
             _logger.Error("DeepSeek 配置失败。", exception);
-            return DeepSeekConfigurationResult.Fail(DeepSeekFailureKind.Configuration, "Codex配置没有成功。", "配置或校验过程中发生错误。", "请点击自动修复后重试一次。", $"Exception={exception.GetType().Name}; Total={FormatDuration(totalTimer.Elapsed)}", step: DeepSeekStep.ConfiguringCodex);
+            return DeepSeekConfigurationResult.Fail(DeepSeekFailureKind.Configuration, "Codex配置没有成功。", "配置或校验过程中发生错误。", "请点击自动修复后重试一次。", $"Exception={exception.GetType().Name}; Total={FormatDuration(totalTimer.Elapsed)}");
         }
         finally
         {

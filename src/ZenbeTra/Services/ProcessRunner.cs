@@ -82,9 +82,13 @@ public sealed class ProcessRunner
         using var timeoutSource = new CancellationTokenSource(timeout);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutSource.Token);
         var status = ProcessStatus.Exited;
+        var exited = false;
         try
         {
             await process.WaitForExitAsync(linked.Token);
+            exited = true;
+            // 程序留下的子进程可能仍占着输出管道；读取同样受超时和取消限制。
+            await Task.WhenAll(output, error).WaitAsync(linked.Token);
         }
         catch (OperationCanceledException)
         {
@@ -95,8 +99,8 @@ public sealed class ProcessRunner
             _logger.Error($"程序已被结束：{Path.GetFileName(start.FileName)}；Status={status}；Duration={stopwatch.Elapsed.TotalSeconds:0.0}s");
         }
 
-        var standardOutput = await output;
-        var standardError = await error;
+        var standardOutput = exited && !output.IsCompleted ? "" : await output;
+        var standardError = exited && !error.IsCompleted ? "" : await error;
         return new ProcessResult(status, status == ProcessStatus.Exited ? process.ExitCode : null, standardOutput, standardError, stopwatch.Elapsed, processId);
     }
 }

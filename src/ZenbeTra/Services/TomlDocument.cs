@@ -363,7 +363,13 @@ internal sealed class TomlDocument
     private static string StripComment(string line)
     {
         var comment = FindOutsideString(line, '#');
-        return comment < 0 ? line : line[..comment];
+        if (comment < 0)
+        {
+            return line;
+        }
+        // 注释只到行尾；多行数组或内联表中注释之后的行仍属于这条语句。
+        var end = line.IndexOf('\n', comment);
+        return end < 0 ? line[..comment] : line[..comment] + StripComment(line[end..]);
     }
 
     private static int FindOutsideString(string value, char wanted)

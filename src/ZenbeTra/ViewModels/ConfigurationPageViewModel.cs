@@ -108,8 +108,7 @@ public sealed class ConfigurationPageViewModel : ObservableObject
                 "配置过程意外中断。",
                 "程序遇到了未处理的错误。",
                 "请查看原因后自动修复一次。",
-                $"Exception={ex.GetType().Name}",
-                DeepSeekStep.TestingCodex);
+                $"Exception={ex.GetType().Name}");
             NormalizeFinalStepStates(_lastResult);
             IsFailed = true;
             StatusMessage = _lastResult.Message;
