@@ -72,6 +72,16 @@ public sealed class InstallationService
                 progress(88, "正在创建卸载入口…");
                 var uninstaller = Path.Combine(_installDirectory, "uninstall.exe");
                 CreateUninstallEntry(uninstaller);
+                if (replaced)
+                {
+                    try
+                    {
+                        Directory.Delete(backup, true);
+                    }
+                    catch
+                    {
+                    }
+                }
                 progress(100, "安装完成。 ");
             }
             catch

@@ -55,8 +55,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             });
             Status = "安装完成，正在打开 Codex安装助手…";
             Progress = 100;
-            _installationService.StartInstalledApplication();
-            System.Windows.MessageBox.Show("安装成功。以后可通过桌面图标打开。", "示例工作室",
+            var message = "安装成功。以后可通过桌面图标打开。";
+            try
+            {
+                _installationService.StartInstalledApplication();
+            }
+            catch
+            {
+                message = "安装成功，但没能自动打开助手。请从桌面图标打开。";
+            }
+            System.Windows.MessageBox.Show(message, "示例工作室",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             Close();
         }
